@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AlvoFen
+{
+	public partial class App : Application
+	{
+	}
+}
