@@ -89,10 +89,12 @@ namespace AlvoFen
 
 				if (!string.IsNullOrEmpty(sn))
 				{
+					int category, model;
+					TryGetDeviceCategory(sn, out category, out model);
 					foundDevices.Add(new CategoryDeviceResult
 					{
-						Category = 1,
-						Model = 1,
+						Category = category,
+						Model = model,
 						ComPort = portName,
 						DeviceName = "ESP32-S3",
 						DeviceId = sn

@@ -36,6 +36,7 @@ namespace AlvoFen.Tests
 
                 Assert.Equal(new[] { "/dev/ttyACM91", "/dev/ttyUSB90" }, found.Select(d => d.ComPort));
                 Assert.Equal(new[] { "ZenbetraWheelnoGRA-0002", "ZenbetraTurnSwitchV1-0001" }, found.Select(d => d.DeviceId));
+                Assert.Equal(new[] { (2, 2), (1, 1) }, found.Select(d => (d.Category, d.Model)));
             }
         }
 
