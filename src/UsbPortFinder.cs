@@ -28,8 +28,7 @@ namespace AlvoFen
 		static public List<CategoryDeviceResult> FindAllCategoryDevices()
 		{
 			List<CategoryDeviceResult> foundDevices = new List<CategoryDeviceResult>();
-			string[] ports = SerialPort.GetPortNames();
-			foreach (string portName in ports)
+			foreach (string portName in SerialPort.GetPortNames())
 			{
 				string sn = null;
 				try
@@ -135,14 +134,14 @@ namespace AlvoFen
             try
             {
                 string escapedPort = (comPort ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher s = new ManagementObjectSearcher(
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(" + escapedPort + ")%'"
                 );
 
-                foreach (ManagementObject d in s.Get())
+                foreach (ManagementObject obj in searcher.Get())
                 {
-                    string name = d["Name"] != null ? d["Name"].ToString() : "";
-                    string devId = d["DeviceID"] != null ? d["DeviceID"].ToString() : "";
+                    string name = obj["Name"] != null ? obj["Name"].ToString() : "";
+                    string devId = obj["DeviceID"] != null ? obj["DeviceID"].ToString() : "";
 
                     return new SerialPortInfo
                     {
